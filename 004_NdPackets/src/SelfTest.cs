@@ -121,7 +121,7 @@ public static class SelfTest
         Check("CHARAC_SELECT_MODE", 5, 33, new MsgCharacSelectMode { Mode = 2, SelectPosition = 1 },
               b => MsgCharacSelectMode.Parse(b));
 
-        Check("STATE_CHANGE", 4, 19, new MsgStateChange { Mode = 4 },
+        Check("STATE_CHANGE", 7, 19, new MsgStateChange { Mode = 4 },
               b => MsgStateChange.Parse(b));
 
         Check("STATE_CHANGE_RESULT", 5, 19, new MsgStateChangeResult { Mode = 4, Result = 0 },
@@ -207,7 +207,7 @@ public static class SelfTest
         });
         // Recompute this whenever the items above change, because this message's length follows
         // its contents.
-        int invenSize = 105;
+        int invenSize = 112;
         Check("INVEN_INFO (variable)", invenSize, 121, inven, b => MsgInvenInfo.Parse(b));
 
         // The exit code is 0 only when no check failed, so a script can gate on it.
