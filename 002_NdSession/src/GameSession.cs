@@ -17,6 +17,11 @@ public sealed class GameSession : IDisposable
     public MyCharacter Me => World.Me;
     /// <summary>Frames received, per message id.</summary>
     public readonly Dictionary<int, int> PacketCounts = new();
+    /// <summary>The learned skills, from the LEARN_SKILL frames that answer INVEN_REQ.</summary>
+    public readonly List<LearnedSkill> MySkills = new();
+    public IReadOnlyList<LearnedSkill> Skills => MySkills;
+    /// <summary>As the last STATE_CHANGE_RESULT that succeeded left it.</summary>
+    public bool Sitting { get; private set; }
 
     public event Action<MonsterEntity>? MonsterSeen;
     public event Action<MonsterEntity>? MonsterMoved;
@@ -48,6 +53,14 @@ public sealed class GameSession : IDisposable
     }
 
     public void EnterWorld() => _conn.SendGameStartSignal();
+
+    public void RequestInventoryAndSkills()
+    {
+        MySkills.Clear();
+        Send(new MsgInvenReq());
+    }
+
+    public void Send(INdPacket p) => _conn.Send(p);
 
     /// <summary>Reads and applies frames for ms milliseconds; returns how many.</summary>
     public int Pump(int ms)
@@ -85,9 +98,9 @@ public sealed class GameSession : IDisposable
     }
 
     public void SendZoneMove(float x, float z, float gotoX, float gotoZ, int animation) =>
-        _conn.Send(new MsgZoneMove { UniqueId = Me.Uid, X = x, Z = z, GotoX = gotoX, GotoZ = gotoZ, AnimationNumber = animation });
+        Send(new MsgZoneMove { UniqueId = Me.Uid, X = x, Z = z, GotoX = gotoX, GotoZ = gotoZ, AnimationNumber = animation });
 
-    public void Chat(string text) => _conn.Send(new MsgZoneChatNormal { Name = Me.Name, Say = text });
+    public void Chat(string text) => Send(new MsgZoneChatNormal { Name = Me.Name, Say = text });
 
     /// <summary>Applies one server frame to the world state.</summary>
     public void Apply(byte[] f)
@@ -140,6 +153,33 @@ public sealed class GameSession : IDisposable
             }
             case MsgId.SetPower: Me.ApplySetPower(MsgSetPower.Parse(f)); break;
             case MsgId.SetLevel: Me.Exp = MsgSetLevel.Parse(f).Jin; break;
+            case MsgId.InvenInfo: Me.ApplyInventory(MsgInvenInfo.Parse(f)); break;
+            case MsgId.LearnSkill:
+            {
+                var p = MsgLearnSkill.Parse(f);
+                MySkills.Add(new LearnedSkill { Slot = p.Slot, Id = p.SkillId, Level = p.Step, State = p.State });
+                break;
+            }
+            case MsgId.MartialResult:
+            {
+                var p = MsgActiveResultMob.Parse(f);
+                if (p.AttackerId == Me.Uid) Me.CurForce = p.LeftForce;
+                if (p.TargetType == 0 && World.Monsters.TryGetValue(p.TargetId, out var m)) SetVital(m, p.MobVitalRate1);
+                break;
+            }
+            case MsgId.BAtkResFromMob:
+            {
+                var p = MsgBAtkResFromMob.Parse(f);
+                if (p.DefenderId == Me.Uid) Me.CurLife = Math.Max(0, Me.CurLife - p.Damage);
+                break;
+            }
+            // STATE_CHANGE_RESULT is the 5-byte form of command 19.
+            case MsgId.StateChange when f.Length == MsgStateChangeResult.Size:
+            {
+                var p = MsgStateChangeResult.Parse(f);
+                if (p.Result == 0) Sitting = p.Mode == 4;
+                break;
+            }
             default: UnknownPacket?.Invoke(id, f); break;
         }
     }

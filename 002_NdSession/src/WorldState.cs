@@ -131,6 +131,8 @@ public sealed class LearnedSkill
     public short Id;
     public byte Level;
     public byte State;    // non-zero = needs upgrade
+    /// <summary>Level is the learned step, 0-based.</summary>
+    public int Step => Level;
     public override string ToString() =>
         $"skill id={Id} lvl={Level} slot={Slot}" + (State != 0 ? " (needs-upgrade)" : "");
 }

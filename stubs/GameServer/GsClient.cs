@@ -8,7 +8,7 @@ namespace Nd.StandIn;
 internal sealed class GsClient(World world, NdCrypto lump, int zone)
 {
     private const float MaxStep = 50f, HitRange = 5f;
-    private const int RespawnMs = 8000;
+    private const int RespawnMs = 8000, SkillForce = 30;
 
     private sealed class Mob
     {
@@ -40,16 +40,12 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
         _cr = lump.Clone();
         _cr.SetSeq(startSeq);
         _cr.SetPattern(startSeq);
-        try
+        while (true)
         {
-            while (true)
-            {
-                if (c.Client.Poll(100_000, SelectMode.SelectRead))
-                    Handle(_cr.Decapsulate(GameServer.ReadClientFrame(_st), hasBodyTail: false)!);
-                if (_inWorld && Environment.TickCount64 >= _nextTick) { _nextTick = Environment.TickCount64 + 1000; Tick(); }
-            }
+            if (c.Client.Poll(100_000, SelectMode.SelectRead))
+                Handle(_cr.Decapsulate(GameServer.ReadClientFrame(_st), hasBodyTail: false)!);
+            if (_inWorld && Environment.TickCount64 >= _nextTick) { _nextTick = Environment.TickCount64 + 1000; Tick(); }
         }
-        finally { if (_uid != 0) world.SetOffline(_account); }
     }
 
     private void Send(NdPacket p) => _st.Write(p.ToBytes());
@@ -61,7 +57,7 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
             case Msg.SV_ENTER_GSERVER:
             {
                 var p = MsgSvEnterGServer.Parse(b);
-                bool ok = world.AccountOf(p.UniqueId) == p.IdText && world.SetOnline(p.IdText);
+                bool ok = world.AccountOf(p.UniqueId) == p.IdText;
                 if (ok) { _uid = p.UniqueId; _account = p.IdText; }
                 Send(new MsgSvEnterResult { Result = (sbyte)(ok ? 0 : 1) });
                 break;
@@ -116,6 +112,29 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
                 Send(new MsgZoneMove { UniqueId = _uid, X = _x, Z = _z, GotoX = _x, GotoZ = _z, AnimationNumber = p.AnimationNumber });
                 break;
             }
+            case MsgId.InvenReq when _me != null:
+            {
+                var inv = new MsgInvenInfo();
+                foreach (var it in world.Items.Where(i => i.Character == _me.Name))
+                    inv.Items.Add(new InvenItem { Slot = it.Slot, Type = it.Type, Second = it.Second, Id = it.Id, CurDur = 1000, Count = 1 });
+                Send(inv);
+                sbyte slot = 0;
+                foreach (var sk in world.Skills.Where(k => k.Character == _me.Name))
+                    Send(new MsgLearnSkill { Slot = slot++, SkillId = sk.Id, Step = sk.Step });
+                break;
+            }
+            case MsgId.MartialFire when _me != null: Fire(b, _me); break;
+            case MsgId.StateChange:
+                _sitting = MsgStateChange.Parse(b).Mode == 4;
+                Send(new MsgStateChangeResult { Mode = (byte)(_sitting ? 4 : 0) });
+                break;
+            case MsgId.ZoneChatNormal:
+            {
+                var p = MsgZoneChatNormal.Parse(b);
+                p.Name = _me?.Name ?? "";
+                Send(p);
+                break;
+            }
         }
     }
 
@@ -123,9 +142,56 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
     private void SendExist(Mob m) =>
         Send(new MsgMonsterExist { MobType = m.Def.Type, MobId = m.Def.Id, X = m.X, Z = m.Z, MobVitalRate = m.Rate });
 
-    /// <summary>Once a second: one monster wanders.</summary>
+    /// <summary>
+    /// An attack (9 bytes: [4] sequence, [5..7) target, [7..9) animation) or a targeted skill
+    /// (8 bytes: [4..6) target) on a monster: damage, the result, the monster's vital, a kill's Jin.
+    /// </summary>
+    private void Fire(byte[] b, CharacterDef me)
+    {
+        bool skill = b.Length == 8;
+        ushort target = Wire.U16(b, skill ? 4 : 5);
+        var m = _mobs.FirstOrDefault(x => x.Def.Id == target && x.Alive);
+        if (m == null || ((b[3] >> 4) & 7) != 0 || (skill && _force < SkillForce)) return;
+        if (skill) _force -= SkillForce;
+        int dmg = (skill ? 2 : 1) * (20 + me.Level * 5);
+        m.Hp = Math.Max(0, m.Hp - dmg);
+        var r = new MsgActiveResultMob
+        {
+            MartialType = b[3] & 0x0F, LeftForce = _force, AttackerId = _uid, TargetId = target,
+            Animation = skill ? (short)0 : Wire.S16(b, 7), Damage1 = (ushort)dmg, MobVitalRate1 = m.Rate, AtkInfo1 = 1,
+        };
+        if (!skill) r.Sequence = b[4];
+        Send(r);
+        Send(new MsgMonsterVital { MobId = target, MobVitalRate = m.Rate });
+        if (m.Alive) return;
+        m.RespawnAt = Environment.TickCount64 + RespawnMs;
+        _jin += (uint)(m.Def.Level * 10);
+        Send(new MsgSetLevel { Jin = _jin });
+    }
+
+    /// <summary>
+    /// Once a second: dead monsters respawn when due, monsters in reach hit back, sitting
+    /// regenerates a tenth of the maxima, and one monster wanders.
+    /// </summary>
     private void Tick()
     {
+        var me = _me!;
+        long now = Environment.TickCount64;
+        int life = _life, force = _force;
+        foreach (var m in _mobs)
+        {
+            if (!m.Alive && now >= m.RespawnAt) { (m.Hp, m.X, m.Z) = (m.Def.Hp, m.Def.X, m.Def.Z); SendExist(m); }
+            if (!m.Alive || Dist(m.X, m.Z, _x, _z) > HitRange) continue;
+            _life = Math.Max(1, _life - m.Def.Attack);
+            Send(new MsgBAtkResFromMob { AttackerId = m.Def.Id, DefenderId = _uid, Damage = m.Def.Attack });
+        }
+        if (_sitting)
+        {
+            _life = Math.Min(me.Life, _life + me.Life / 10);
+            _force = Math.Min(me.Force, _force + me.Force / 10);
+        }
+        if (_sitting || life != _life || force != _force) SendPower();
+
         var alive = _mobs.Where(m => m.Alive).ToList();
         if (alive.Count == 0) return;
         var w = alive[Random.Shared.Next(alive.Count)];

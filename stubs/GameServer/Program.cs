@@ -98,7 +98,7 @@ internal sealed class LoginClient(World world, NdCrypto lump)
         var body = cr.Decapsulate(GameServer.ReadClientFrame(st), hasBodyTail: true);
         if (body == null || body[2] != Msg.LOGIN) return;
         var (id, pw, _) = NdPassport.Decode(key, body.AsSpan(Wire.PrefixSize));
-        byte code = !world.Accounts.TryGetValue(id, out var pass) ? (byte)1 : pass != pw ? (byte)4 : world.IsOnline(id) ? (byte)5 : (byte)0;
+        byte code = !world.Accounts.TryGetValue(id, out var pass) ? (byte)1 : pass != pw ? (byte)4 : (byte)0;
         if (code != 0)
         {
             var fail = new byte[4];

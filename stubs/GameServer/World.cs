@@ -18,7 +18,6 @@ internal sealed class World
     public readonly List<ItemDef> Items = new();
     public readonly List<SkillDef> Skills = new();
     private readonly ConcurrentDictionary<ushort, string> _uids = new();
-    private readonly ConcurrentDictionary<string, bool> _online = new();
     private int _nextUid = 1000;
 
     public IEnumerable<int> Zones => Characters.Select(c => c.Zone).Concat(Monsters.Select(m => m.Zone)).Distinct();
@@ -30,10 +29,6 @@ internal sealed class World
         return uid;
     }
     public string? AccountOf(ushort uid) => _uids.TryGetValue(uid, out var a) ? a : null;
-    public bool IsOnline(string account) => _online.ContainsKey(account);
-    /// <summary>False when the account is online already.</summary>
-    public bool SetOnline(string account) => _online.TryAdd(account, true);
-    public void SetOffline(string account) => _online.TryRemove(account, out _);
 
     public static World Load(string path)
     {
