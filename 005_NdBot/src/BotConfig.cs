@@ -129,7 +129,8 @@ public sealed class BotConfig
         try
         {
             if (string.IsNullOrEmpty(p) || File.Exists(p)) return p;
-            var name = Path.GetFileName(p);
+            // Backslashes count as separators too, so the Windows defaults resolve on any system.
+            var name = Path.GetFileName(p.Replace('\\', '/'));
             foreach (var root in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory,
                                          Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..") })
             {
