@@ -3,7 +3,8 @@
 # under Mono on a virtual X display, with the real bot beside the manager as ndbot2.exe.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet test NdTools.slnx
+dotnet build NdTools.slnx
+dotnet test NdTools.slnx --no-build
 out=tests/ActorManager/bin/Debug/net48
 dotnet build 005_NdBot -o "$out"
 cp "$out/ndbot2" "$out/ndbot2.exe"

@@ -144,7 +144,8 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
 
     /// <summary>
     /// An attack (9 bytes: [4] sequence, [5..7) target, [7..9) animation) or a targeted skill
-    /// (8 bytes: [4..6) target) on a monster: damage, the result, the monster's vital, a kill's Jin.
+    /// (8 bytes: [4..6) target) on a monster: damage, the result, the monster's vital, then a kill's
+    /// Jin or the monster hitting back.
     /// </summary>
     private void Fire(byte[] b, CharacterDef me)
     {
@@ -163,10 +164,21 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
         if (!skill) r.Sequence = b[4];
         Send(r);
         Send(new MsgMonsterVital { MobId = target, MobVitalRate = m.Rate });
-        if (m.Alive) return;
+        if (m.Alive)
+        {
+            HitBy(m);
+            SendPower();
+            return;
+        }
         m.RespawnAt = Environment.TickCount64 + RespawnMs;
         _jin += (uint)(m.Def.Level * 10);
         Send(new MsgSetLevel { Jin = _jin });
+    }
+
+    private void HitBy(Mob m)
+    {
+        _life = Math.Max(1, _life - m.Def.Attack);
+        Send(new MsgBAtkResFromMob { AttackerId = m.Def.Id, DefenderId = _uid, Damage = m.Def.Attack });
     }
 
     /// <summary>
@@ -181,9 +193,7 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
         foreach (var m in _mobs)
         {
             if (!m.Alive && now >= m.RespawnAt) { (m.Hp, m.X, m.Z) = (m.Def.Hp, m.Def.X, m.Def.Z); SendExist(m); }
-            if (!m.Alive || Dist(m.X, m.Z, _x, _z) > HitRange) continue;
-            _life = Math.Max(1, _life - m.Def.Attack);
-            Send(new MsgBAtkResFromMob { AttackerId = m.Def.Id, DefenderId = _uid, Damage = m.Def.Attack });
+            if (m.Alive && Dist(m.X, m.Z, _x, _z) <= HitRange) HitBy(m);
         }
         if (_sitting)
         {
