@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Nd.Packets;
 using Xunit;
 
@@ -9,13 +8,9 @@ public class PacketTests
     [Fact]
     public void SelfTestProgram_PassesEveryPacket()
     {
-        var psi = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "NdPackets.dll"))
-        { RedirectStandardOutput = true };
-        using var p = Process.Start(psi)!;
-        string output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
+        var (code, output) = StandInFixture.Run("NdPackets.dll");
         Assert.Contains("== 35 passed, 0 failed ==", output);
-        Assert.Equal(0, p.ExitCode);
+        Assert.Equal(0, code);
     }
 
     [Fact]
