@@ -78,7 +78,7 @@ public class BotTests
     public void BotConfig_LoadsIniThenPositionalThenPolicyThenFlagsAndClamps()
     {
         var ini = Path.Combine(AppContext.BaseDirectory, "ndbot.ini");
-        File.WriteAllText(ini, "[bot]\nhost=10.9.9.9\npw=a#b\nleash=50 ; comment\nskillid=7:3\n");
+        File.WriteAllText(ini, "[bot]\nhost=ini-host\npw=a#b\nleash=50 ; comment\nskillid=7:3\n");
         try
         {
             var c = BotConfig.Load(new[] { "127.0.0.1", "acc", "--policy=berserker", "--attackintervalms=1200", "--avoidskills=3,3,4", "--pk" });
