@@ -46,12 +46,11 @@ public sealed class NdCrypto
     /// </summary>
     public int Encapsulate(byte[] buf, int bodyLen, bool hasBodyTail)
     {
-        uint sum = 0;
-        for (int i = 0; i < bodyLen; i++) sum += buf[i];
         Buffer.BlockCopy(buf, 0, buf, 2, bodyLen);
-        Crypt(buf.AsSpan(2, bodyLen));
         int total = 2 + bodyLen;
-        if (hasBodyTail) { Wire.U32(buf, total, sum); total += TailSize; }
+        if (hasBodyTail) Wire.U32(buf, total, Sum(buf.AsSpan(2, bodyLen)));
+        Crypt(buf.AsSpan(2, bodyLen));
+        if (hasBodyTail) total += TailSize;
         Wire.U16(buf, 0, total);
         return total;
     }
@@ -66,9 +65,14 @@ public sealed class NdCrypto
         var body = frame.AsSpan(2, bodyLen).ToArray();
         Crypt(body);
         if (!hasBodyTail) return body;
+        return Sum(body) == Wire.U32(frame, 2 + bodyLen) ? body : null;
+    }
+
+    private static uint Sum(ReadOnlySpan<byte> body)
+    {
         uint sum = 0;
         foreach (var b in body) sum += b;
-        return sum == Wire.U32(frame, 2 + bodyLen) ? body : null;
+        return sum;
     }
 
     private void Crypt(Span<byte> body)
