@@ -41,8 +41,8 @@ public class HostAndChatTests
         using var host = Process.Start(psi)!;
         try
         {
+            // The spawn makes the folder and starts the log afresh before it answers.
             var log = Path.Combine(Path.GetTempPath(), "ndbot", "bot3.log");
-            File.Delete(log);
             Assert.Equal("OK da goi bot3", Ask(port, $"spawn account=bot3 password=secret character=bot3 gsport=25001 lump={StandInFixture.Lump}"));
             Assert.Equal("OK bot3", Ask(port, "list"));
             string text = "";

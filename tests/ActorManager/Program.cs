@@ -4,6 +4,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Net.Sockets;
+using System.Reflection;
 
 namespace NDBotWindows.ActorManager.Tests;
 
@@ -115,6 +116,7 @@ internal static class Program
         Click("Apply live");
         Check(_status.Text.StartsWith("Apply live: trieu hoi 1/3 actor. Dang chay: 1.  Bo qua TRUNG ACC: 1.  Bo qua MAP CHUA BAT: 1."), "status");
         Check(Row("bot2").Status == "DANG CHAY" && Row("bot2alt").Status == "TRUNG ACC" && Row("away1").Status == "MAP TAT", "row status");
+        var bots = Bots();
         Wait(() => !File.Exists(cmd), 30000);
         Check(!File.Exists(cmd), "the bot reached its hunt");
         Pump(2500);
@@ -122,6 +124,8 @@ internal static class Program
         Select("bot2");
         Click("Dung");
         Check(_status.Text == "Da dung. Dang chay: 0." && Row("bot2").Status == "", "stop");
+        Wait(() => bots.All(p => p.HasExited), 5000);
+        Check(bots.Count == 1 && bots.All(p => p.HasExited), "the bot process ended");
     }
 
     private static void SpawnAllStopAll()
@@ -129,9 +133,11 @@ internal static class Program
         Click("Combat toan bo");
         Check(_status.Text.StartsWith("Combat toan bo: trieu hoi 2/4 actor. Dang chay: 2."), "status");
         Check(Row("bot2").Status == "DANG CHAY" && Row("bot3").Status == "DANG CHAY", "row status");
+        var bots = Bots();
         Click("Dung tat ca");
-        Pump(2500);
+        Wait(() => bots.All(p => p.HasExited), 5000);
         Check(Rows.All(r => r.Status == ""), "all stopped");
+        Check(bots.Count == 2 && bots.All(p => p.HasExited), "the bot processes ended");
     }
 
     private static IEnumerable<T> Find<T>(Control c) where T : Control
@@ -142,6 +148,10 @@ internal static class Program
             foreach (var x in Find<T>(k)) yield return x;
         }
     }
+
+    /// <summary>The ndbot2 processes the manager started and still tracks.</summary>
+    private static List<Process> Bots() =>
+        ((Dictionary<string, Process>)typeof(MainForm).GetField("_running", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)).Values.ToList();
 
     private static ActorRow Row(string name) => Rows.Single(r => r.Name == name);
 
