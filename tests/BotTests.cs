@@ -27,16 +27,17 @@ public class BotTests
         return b;
     }
 
-    // skill_table.bsk as SkillTable reads it: one record per (id, weapon class), all damage-play skills.
-    static byte[] SkillTable(params (short Id, sbyte WeaponC)[] skills)
+    // skill_table.bsk as SkillTable reads it: one record per (id, weapon class, reach), all damage-play skills.
+    static byte[] SkillTable(params (short Id, sbyte WeaponC, float Distance)[] skills)
     {
         var ms = new MemoryStream(); var w = new BinaryWriter(ms);
         w.Write(new byte[0x68]);
-        foreach (var (id, weaponC) in skills)
+        foreach (var (id, weaponC, distance) in skills)
         {
             w.Write(id); w.Write((byte)0);
             var fixedPart = new byte[38 + 23 + 16];
             fixedPart[4] = 2; fixedPart[7] = (byte)weaponC;
+            BitConverter.TryWriteBytes(fixedPart.AsSpan(38), distance);
             w.Write(fixedPart); w.Write((byte)0);
             w.Write(new byte[12 * 68]);
         }
@@ -48,7 +49,7 @@ public class BotTests
     public void Bot_HuntsWithWeaponKindAndSkillsFromItsTablesAndTakesLiveHome()
     {
         var items = TempFile("item_table.bit", ItemTable());
-        var skills = TempFile("skill_table.bsk", SkillTable((101, -1), (102, 5)));
+        var skills = TempFile("skill_table.bsk", SkillTable((101, -1, 0f), (102, 5, 0f)));
         var cmd = Path.Combine(Path.GetDirectoryName(items)!, "bot2.cmd");
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = Path.GetDirectoryName(items)! };
         foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "ndbot2.dll"), "127.0.0.1", "bot", "secret", "bot2",
@@ -75,6 +76,17 @@ public class BotTests
     }
 
     [Fact]
+    public void Session_SeesTheOtherCharactersInItsZone()
+    {
+        using var a = Connected();
+        using var b = Connected("pk", "pk1");
+        Assert.Equal((100f, 100f), (b.World.Players[a.Me.Uid].X, b.World.Players[a.Me.Uid].Z));
+        b.SendZoneMove(b.Me.X, b.Me.Z, 97, 95, 0);
+        a.Pump(300);
+        Assert.Equal((97f, 95f), (a.World.Players[b.Me.Uid].X, a.World.Players[b.Me.Uid].Z));
+    }
+
+    [Fact]
     public void BotConfig_LoadsIniThenPositionalThenPolicyThenFlagsAndClamps()
     {
         var ini = Path.Combine(AppContext.BaseDirectory, "ndbot.ini");
@@ -95,12 +107,12 @@ public class BotTests
 
     static GameSession Unconnected() => new(StandInFixture.Lump, null);
 
-    static GameSession Connected()
+    static GameSession Connected(string account = "bot", string character = "bot2")
     {
         var s = new GameSession(StandInFixture.Lump, null);
-        s.Connect("127.0.0.1", 48300, 25019, "bot", "secret");
+        s.Connect("127.0.0.1", 48300, 25019, account, "secret");
         s.RequestCharacterList();
-        s.SelectCharacter("bot2");
+        s.SelectCharacter(character);
         s.EnterWorld();
         s.Pump(400);
         return s;
@@ -147,6 +159,24 @@ public class BotTests
         Assert.Equal(13, b.PickSkill(false)?.Id);
         s.Me.CurForce = 10;
         Assert.Null(b.PickSkill(false));
+    }
+
+    [Fact]
+    public void Brain_CastsTheRangedSkillOnlyWithinItsTableDistance()
+    {
+        using var s = Connected();
+        var cfg = new BotConfig { TargetMode = "monster_weakest", Roar = false, RangedSkill = 103,
+                                  SkillTable = TempFile("skill_table.bsk", SkillTable((103, -1, 12f))) };
+        cfg.Skills.Add(new SkillEntry { Id = 103, Level = 1 });
+        var log = new List<string>();
+        var b = new BotBrain(s, cfg, new CannedChatSource(null, null), log.Add);
+        b.SetHome(s.Me.X, s.Me.Z);
+        Mob(s, 9, s.Me.X, s.Me.Z - 18, vital: 1);
+        b.Tick();
+        s.Pump(300);
+        Assert.Equal(92f, s.Me.Z);                              // 18 away: it walks instead
+        b.Tick();
+        Assert.Equal(new[] { "muc tieu quai 9", "chieu 103 -> 9" }, log);
     }
 
     [Fact]

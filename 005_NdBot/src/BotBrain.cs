@@ -84,7 +84,8 @@ public sealed class BotBrain
         if (d > _cfg.AttackRange)
         {
             var ranged = _cfg.UseSkills ? PickSkill(ranged: true) : null;
-            if (ranged != null) Cast(t.Value, ranged.Value, now);
+            // The ranged skill only within its reach, when the skill table knows it.
+            if (ranged != null && (_skills?.Get((short)ranged.Value.Id) is not { } def || d <= def.Distance)) Cast(t.Value, ranged.Value, now);
             else if (_cfg.Chase) MoveToward(tx, tz, now);
             return;
         }

@@ -9,13 +9,17 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
 {
     private const float MaxStep = 50f, HitRange = 5f;
     private const int RespawnMs = 8000, SkillForce = 30;
+    /// <summary>The reach of a plain attack and of a targeted skill alike: one fixed figure of this stand-in.</summary>
+    private const float Reach = 12f;
 
     private sealed class Mob
     {
         public required MonsterDef Def;
         public float X, Z;
+        /// <summary>Where its last step began: the position the client last saw.</summary>
+        public float LastX, LastZ;
         public int Hp;
-        public long RespawnAt, NextHit;
+        public long RespawnAt;
         public bool Alive => Hp > 0;
         public sbyte Rate => (sbyte)(Hp <= 0 ? 0 : Math.Max(1, Hp * 100 / Def.Hp));
     }
@@ -31,6 +35,8 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
     private bool _inWorld, _sitting;
     private readonly List<Mob> _mobs = new();
     private long _nextTick;
+    private readonly object _sendLock = new();
+    private int Zone => zone;
 
     public void Run(TcpClient c)
     {
@@ -40,15 +46,27 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
         _cr = lump.Clone();
         _cr.SetSeq(startSeq);
         _cr.SetPattern(startSeq);
-        while (true)
+        try
         {
-            if (c.Client.Poll(100_000, SelectMode.SelectRead))
-                Handle(_cr.Decapsulate(GameServer.ReadClientFrame(_st), hasBodyTail: false)!);
-            if (_inWorld && Environment.TickCount64 >= _nextTick) { _nextTick = Environment.TickCount64 + 1000; Tick(); }
+            while (true)
+            {
+                if (c.Client.Poll(100_000, SelectMode.SelectRead))
+                    Handle(_cr.Decapsulate(GameServer.ReadClientFrame(_st), hasBodyTail: false)!);
+                if (_inWorld && Environment.TickCount64 >= _nextTick) { _nextTick = Environment.TickCount64 + 1000; Tick(); }
+            }
         }
+        finally { lock (world.InWorld) world.InWorld.Remove(this); }
     }
 
-    private void Send(NdPacket p) => _st.Write(p.ToBytes());
+    /// <summary>Other clients' threads send to this one too (moves), so writes take a lock.</summary>
+    private void Send(NdPacket p)
+    {
+        var b = p.ToBytes();
+        lock (_sendLock) _st.Write(b);
+    }
+
+    private MsgZoneMove Position(int animation = 0) =>
+        new() { UniqueId = _uid, X = _x, Z = _z, GotoX = _x, GotoZ = _z, AnimationNumber = animation };
 
     private void Handle(byte[] b)
     {
@@ -98,9 +116,15 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
                 _mobs.Clear();
                 foreach (var d in world.Monsters.Where(m => m.Zone == zone))
                 {
-                    var m = new Mob { Def = d, X = d.X, Z = d.Z, Hp = d.Hp };
+                    var m = new Mob { Def = d, X = d.X, Z = d.Z, LastX = d.X, LastZ = d.Z, Hp = d.Hp };
                     _mobs.Add(m);
                     SendExist(m);
+                }
+                // The characters already in this zone show where they stand.
+                lock (world.InWorld)
+                {
+                    foreach (var o in world.InWorld.Where(o => o.Zone == zone)) Send(o.Position());
+                    world.InWorld.Add(this);
                 }
                 break;
             }
@@ -109,7 +133,13 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
                 var p = MsgZoneMove.Parse(b);
                 // A step longer than MaxStep from the accepted position is refused: the echo keeps it.
                 if (Dist(_x, _z, p.GotoX, p.GotoZ) <= MaxStep) (_x, _z) = (p.GotoX, p.GotoZ);
-                Send(new MsgZoneMove { UniqueId = _uid, X = _x, Z = _z, GotoX = _x, GotoZ = _z, AnimationNumber = p.AnimationNumber });
+                var mv = Position(p.AnimationNumber);
+                Send(mv);
+                // The other characters in this zone see the move too; one gone meanwhile is skipped.
+                List<GsClient> others;
+                lock (world.InWorld) others = world.InWorld.Where(o => o != this && o.Zone == zone).ToList();
+                foreach (var o in others)
+                    try { o.Send(mv); } catch (Exception e) when (e is IOException or ObjectDisposedException) { }
                 break;
             }
             case MsgId.InvenReq when _me != null:
@@ -145,7 +175,8 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
     /// <summary>
     /// An attack (9 bytes: [4] sequence, [5..7) target, [7..9) animation) or a targeted skill
     /// (8 bytes: [4..6) target) on a monster: damage, the result, the monster's vital, then a kill's
-    /// Jin or the monster hitting back.
+    /// Jin or the monster hitting back. A target beyond Reach at both ends of its last step gets
+    /// no answer.
     /// </summary>
     private void Fire(byte[] b, CharacterDef me)
     {
@@ -153,6 +184,7 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
         ushort target = Wire.U16(b, skill ? 4 : 5);
         var m = _mobs.FirstOrDefault(x => x.Def.Id == target && x.Alive);
         if (m == null || ((b[3] >> 4) & 7) != 0 || (skill && _force < SkillForce)) return;
+        if (Dist(m.X, m.Z, _x, _z) > Reach && Dist(m.LastX, m.LastZ, _x, _z) > Reach) return;
         if (skill) _force -= SkillForce;
         int dmg = (skill ? 2 : 1) * (20 + me.Level * 5);
         m.Hp = Math.Max(0, m.Hp - dmg);
@@ -192,7 +224,7 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
         int life = _life, force = _force;
         foreach (var m in _mobs)
         {
-            if (!m.Alive && now >= m.RespawnAt) { (m.Hp, m.X, m.Z) = (m.Def.Hp, m.Def.X, m.Def.Z); SendExist(m); }
+            if (!m.Alive && now >= m.RespawnAt) { (m.Hp, m.X, m.Z, m.LastX, m.LastZ) = (m.Def.Hp, m.Def.X, m.Def.Z, m.Def.X, m.Def.Z); SendExist(m); }
             if (m.Alive && Dist(m.X, m.Z, _x, _z) <= HitRange) HitBy(m);
         }
         if (_sitting)
@@ -207,7 +239,7 @@ internal sealed class GsClient(World world, NdCrypto lump, int zone)
         var w = alive[Random.Shared.Next(alive.Count)];
         float gx = w.Def.X + Random.Shared.Next(-8, 9), gz = w.Def.Z + Random.Shared.Next(-8, 9);
         Send(new MsgMonsterMove { MobType = w.Def.Type, MobId = w.Def.Id, X = w.X, Z = w.Z, GotoX = gx, GotoZ = gz, MobVitalRate = w.Rate, WalkMode = 1, SpeedRate = 10 });
-        (w.X, w.Z) = (gx, gz);
+        (w.LastX, w.LastZ, w.X, w.Z) = (w.X, w.Z, gx, gz);
     }
 
     private static float Dist(float ax, float az, float bx, float bz) => MathF.Sqrt((ax - bx) * (ax - bx) + (az - bz) * (az - bz));

@@ -17,6 +17,8 @@ internal sealed class World
     public readonly List<MonsterDef> Monsters = new();
     public readonly List<ItemDef> Items = new();
     public readonly List<SkillDef> Skills = new();
+    /// <summary>The clients in the world now, across the zones' threads; used under its lock.</summary>
+    public readonly List<GsClient> InWorld = new();
     private readonly ConcurrentDictionary<ushort, string> _uids = new();
     private int _nextUid = 1000;
 
