@@ -24,5 +24,6 @@ public class PacketTests
         Assert.Equal((say, "bot2", (sbyte)1), (back.Say, back.Name, back.Mode));
         Assert.Equal("ấ", MsgZoneChatNormal.VniDecode(MsgZoneChatNormal.VniEncode("ấ")));
         Assert.Equal(new byte[] { 0xE2, 0xEC }, MsgZoneChatNormal.VniEncode("ấ"));
+        Assert.Equal("hi ?", MsgZoneChatNormal.Parse(new MsgZoneChatNormal { Say = "hi \U0001F600" }.ToBytes()).Say);
     }
 }

@@ -64,7 +64,10 @@ public sealed class MsgZoneChatNormal : NdPacket
             if (m == '\u0110') { o.Add(0xD0); continue; }                      // Đ
             // FormD splits a letter into its base and combining marks. 'ấ' becomes 'a', U+0302,
             // U+0301, and is written as 0xE2 then 0xEC.
-            var dec = m.ToString().Normalize(NormalizationForm.FormD); // 'å' -> "a" + COMBINING RING ABOVE
+            // A character outside the basic plane has no VNI byte: its high half writes one '?' and
+            // its low half nothing, since a lone half cannot be normalized.
+            if (char.IsLowSurrogate(m)) continue;
+            var dec = char.IsHighSurrogate(m) ? "?" : m.ToString().Normalize(NormalizationForm.FormD); // 'å' -> "a" + COMBINING RING ABOVE
             var baseCh = dec[0]; byte shape = 0, tone = 0;
             for (var i = 1; i < dec.Length; i++)
             {
