@@ -27,7 +27,8 @@ public class BotTests
         return b;
     }
 
-    // skill_table.bsk as SkillTable reads it: one record per (id, weapon class, reach), all damage-play skills.
+    // skill_table.bsk as SkillTable reads it: one record per (id, weapon class, reach), all damage-play skills,
+    // the first segment with one 6-byte entry.
     static byte[] SkillTable(params (short Id, sbyte WeaponC, float Distance)[] skills)
     {
         var ms = new MemoryStream(); var w = new BinaryWriter(ms);
@@ -39,7 +40,7 @@ public class BotTests
             fixedPart[4] = 2; fixedPart[7] = (byte)weaponC;
             BitConverter.TryWriteBytes(fixedPart.AsSpan(38), distance);
             w.Write(fixedPart); w.Write((byte)0);
-            w.Write(new byte[12 * 68]);
+            w.Write(new byte[64]); w.Write((short)1); w.Write(new byte[6 + 2 + 11 * 68]);
         }
         w.Write((short)-1);
         return ms.ToArray();
@@ -49,7 +50,7 @@ public class BotTests
     public void Bot_HuntsWithWeaponKindAndSkillsFromItsTablesAndTakesLiveHome()
     {
         var items = TempFile("item_table.bit", ItemTable());
-        var skills = TempFile("skill_table.bsk", SkillTable((101, -1, 0f), (102, 5, 0f)));
+        var skills = TempFile("skill_table.bsk", SkillTable((102, 5, 0f), (101, -1, 0f)));
         var cmd = Path.Combine(Path.GetDirectoryName(items)!, "bot2.cmd");
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = Path.GetDirectoryName(items)! };
         foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "ndbot2.dll"), "127.0.0.1", "bot", "secret", "bot2",

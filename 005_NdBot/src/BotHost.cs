@@ -67,9 +67,11 @@ public sealed class RotatingWriter : TextWriter
         try
         {
             _w.Flush(); _w.Dispose();
-            // The old file is deleted first because File.Move fails when the destination exists.
+            // The old file is deleted first because File.Move fails when the destination exists. A
+            // log that cannot be moved (another process holds it) is copied, so the truncation below
+            // loses nothing.
             try { File.Delete(_oldPath); } catch { }
-            try { File.Move(_path, _oldPath); } catch { }
+            try { File.Move(_path, _oldPath); } catch { try { File.Copy(_path, _oldPath, true); } catch { } }
             _w = Open(); _written = 0;
         }
         catch { }
@@ -118,6 +120,8 @@ public static class BotHost
     public static IEnumerable<string> RunningNames { get { foreach (var (n, r) in _bots) if (!r.Task.IsCompleted) yield return n; } }
     public static bool IsRunning(string name) => _bots.TryGetValue(name, out var r) && !r.Task.IsCompleted;
 
+    // One spawn at a time, so two connections spawning the same name cannot both pass the running check.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     public static (bool ok, string info) Spawn(BotConfig cfg, Func<BotConfig, CancellationToken, int> body)
     {
         if (string.IsNullOrWhiteSpace(cfg.Character)) return (false, "thieu ten nhan vat");

@@ -96,9 +96,9 @@ public sealed class SkillTable
                         castMs = (int)((phyH + magH) * 1000L / 2560);
                     }
                     o += 66;
-                    // This count sits in the last two bytes of the 66-byte block.
+                    // This count sits in the last two bytes of the 66-byte block; its 6-byte entries follow.
                     short a = System.BitConverter.ToInt16(b, o - 2);
-                    if (a > 0) o += 2 + a * 6;
+                    if (a > 0) o += a * 6;
                     short btn = System.BitConverter.ToInt16(b, o); o += 2;
                     if (btn > 0) o += btn * 8;
                 }
