@@ -28,7 +28,7 @@ public class MainForm : Form
     private readonly Dictionary<string, Process> _running = new();
     /// <summary>
     /// Map id to whether its GS port answered. It stays valid only until the next MarkMapsDown
-    /// clears it.
+    /// clears it; a spawn batch drops the maps that were down.
     /// </summary>
     private readonly Dictionary<int, bool> _gsUp = new();
     private readonly DataGridView _grid = new();
@@ -56,7 +56,7 @@ public class MainForm : Form
         _portByMap.Checked = true;
         // The handler is attached after the initial Checked assignment, so startup does no
         // probing. The handle check keeps probes away until the form exists.
-        _portByMap.CheckedChanged += (_, _) => { if (IsHandleCreated) MarkMapsDown(); };
+        _portByMap.CheckedChanged += (_, _) => { if (IsHandleCreated) { _status.Text = ""; MarkMapsDown(); } };
 
         var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 68, Padding = new Padding(6, 6, 6, 2), WrapContents = true };
 
@@ -162,8 +162,8 @@ public class MainForm : Form
         Check("Goi", "Run", 44);
         Col("Bot", "Status", 92);
         Col("Acc#", "AccUid", 44);
-        Col("Account", "Account", 90);
-        Col("Name", "Name", 100);
+        Col("Account", "Account", 90, false);
+        Col("Name", "Name", 100, false);
         Col("Nick", "Nick", 90);
         Col("Phai", "Party", 80);
         Col("Cls", "ClassId", 40);
@@ -361,6 +361,8 @@ public class MainForm : Form
         var byAcc = new Dictionary<string, ActorRow>(StringComparer.OrdinalIgnoreCase);
         var skipped = new List<string>();
         var downSkipped = new List<string>();
+        // A map found down before this batch is probed again: its GS may have started since.
+        foreach (var k in _gsUp.Where(kv => !kv.Value).Select(kv => kv.Key).ToList()) _gsUp.Remove(k);
         foreach (ActorRow r in rows)
         {
             // Rows with an empty Name are dropped silently and appear in neither skip list. They
@@ -461,6 +463,7 @@ public class MainForm : Form
                 WorkingDirectory = ROOT,
             };
             var p = Process.Start(psi);
+            v?.Dispose();
             _running[r.Name] = p!;
             r.Status = "DANG CHAY";
             return true;
@@ -524,6 +527,7 @@ public class MainForm : Form
             try { if (!p.HasExited) p.Kill(true); } catch { }
             // The entry is removed even if the kill failed, so the process is no longer tracked.
             _running.Remove(name);
+            p.Dispose();
         }
     }
 

@@ -3,6 +3,7 @@
 // It starts the game-server stand-in, opens the window over the example database and clicks.
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 
@@ -88,7 +89,10 @@ internal static class Program
     {
         Click("Them actor");
         Check(Rows.Count == 5 && Row("bot_new").Run && _status.Text.StartsWith("Them 1 actor moi"), "add");
-        Select("bot_new");
+        Edit("bot_new", "Account", "away");
+        Edit("bot_new", "Name", "bot_x");
+        Check(Row("bot_x").Account == "away", "account and name edited in the grid");
+        Select("bot_x");
         Click("Xoa");
         Check(Rows.Count == 4 && _status.Text.StartsWith("Xoa 1 actor khoi roster"), "remove");
     }
@@ -106,7 +110,7 @@ internal static class Program
 
     private static void SpawnStop()
     {
-        Find<TextBox>(_form).ElementAt(1).Text = "secret";
+        Find<TextBox>(_form).Where(t => !_grid.Contains(t)).ElementAt(1).Text = "secret";   // not the grid's editing box
         Select("bot2", "bot2alt", "away1");
         Click("Tick/bo");
         // The bot clears a stale command file once it has logged in and started to hunt.
@@ -138,6 +142,13 @@ internal static class Program
         Wait(() => bots.All(p => p.HasExited), 5000);
         Check(Rows.All(r => r.Status == ""), "all stopped");
         Check(bots.Count == 2 && bots.All(p => p.HasExited), "the bot processes ended");
+        // away1's map was down at the reload and has started since.
+        var map7 = new TcpListener(IPAddress.Loopback, 25007);
+        map7.Start();
+        Click("Apply live");
+        Check(Row("away1").Status == "DANG CHAY", "a map started after the reload");
+        Click("Dung tat ca");
+        map7.Stop();
     }
 
     private static IEnumerable<T> Find<T>(Control c) where T : Control
@@ -151,7 +162,7 @@ internal static class Program
 
     /// <summary>The ndbot2 processes the manager started and still tracks.</summary>
     private static List<Process> Bots() =>
-        ((Dictionary<string, Process>)typeof(MainForm).GetField("_running", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)).Values.ToList();
+        ((Dictionary<string, Process>)typeof(MainForm).GetField("_running", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)).Values.Select(p => Process.GetProcessById(p.Id)).ToList();
 
     private static ActorRow Row(string name) => Rows.Single(r => r.Name == name);
 
@@ -159,6 +170,14 @@ internal static class Program
     {
         _grid.ClearSelection();
         foreach (DataGridViewRow v in _grid.Rows) v.Selected = names.Contains(((ActorRow)v.DataBoundItem).Name);
+    }
+
+    private static void Edit(string name, string prop, string value)
+    {
+        _grid.CurrentCell = _grid.Rows[Rows.IndexOf(Row(name))].Cells[_grid.Columns.Cast<DataGridViewColumn>().Single(c => c.DataPropertyName == prop).Index];
+        Check(_grid.IsCurrentCellInEditMode || _grid.BeginEdit(false), prop + " editable");
+        _grid.EditingControl.Text = value;
+        _grid.EndEdit();
     }
 
     private static void Click(string text)
