@@ -103,7 +103,7 @@ namespace NineDragons.Data
                     // Fallbacks apply here. Non-positive HP becomes 100, and non-positive attack
                     // or delay becomes 1 or 2000. An AtkMax below AtkMin takes AtkMin, so 50/30
                     // gives 50/50. A range of 0.5 or less becomes 2. A respawn start of 0 becomes
-                    // 15, and an end below the start takes the start, so 60/0 gives 60/60.
+                    // 15, and an end below the start takes the start, so 60/0 gives 60/60 and 0/10 gives 15/15.
                     var m = new MonsterRecord
                     {
                         RawId = rawId, MobId = mob,
@@ -115,7 +115,7 @@ namespace NineDragons.Data
                         Sight = sight, Chase = chase,
                         AiTarget = aiTarget, AiAtk = aiAtk, GroupAttack = groupAtk,
                         RespawnMin = respawnStart > 0 ? respawnStart : 15,
-                        RespawnMax = respawnEnd >= respawnStart && respawnEnd > 0 ? respawnEnd : (respawnStart > 0 ? respawnStart : 15),
+                        RespawnMax = respawnEnd >= (respawnStart > 0 ? respawnStart : 15) ? respawnEnd : (respawnStart > 0 ? respawnStart : 15),
                         Exp = exp, SkillExp = skillExp, Honor = honor, Fame = fame
                     };
                     t._mobs[rawId] = m;
