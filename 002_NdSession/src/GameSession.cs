@@ -102,9 +102,10 @@ public sealed class GameSession : IDisposable
 
     public void Chat(string text) => Send(new MsgZoneChatNormal { Name = Me.Name, Say = text });
 
-    /// <summary>Applies one server frame to the world state.</summary>
+    /// <summary>Applies one server frame to the world state; a header-only frame has nothing to apply.</summary>
     public void Apply(byte[] f)
     {
+        if (f.Length < 3) return;
         int id = f[2];
         PacketCounts[id] = PacketCounts.TryGetValue(id, out var c) ? c + 1 : 1;
         switch (id)

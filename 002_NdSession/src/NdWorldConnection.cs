@@ -146,12 +146,12 @@ internal sealed class NdWorldConnection : IDisposable
     {
         RequireGs();
         SendRaw(PacketBuilder.CharacSelect(name), 16);
-        // At most 16 frames are read. Any frame before CHARAC_INFO goes to onOther so the caller
-        // can still handle it.
+        // At most 16 frames are read. Any frame before CHARAC_INFO, header-only ones included, goes
+        // to onOther so the caller can still handle it.
         for (int i = 0; i < 16; i++)
         {
             byte[] f = ReadFrame(_gsStream!);
-            if (f[2] == 16 /* CHARAC_INFO */)
+            if (f.Length >= 3 && f[2] == 16 /* CHARAC_INFO */)
                 return CharacInfo.Parse(f);
             onOther?.Invoke(f);
         }
