@@ -45,7 +45,7 @@ internal sealed class NdWorldConnection : IDisposable
         byte[] seq = ReadFrame(st);
         // A SEQ frame needs 20 bytes: message id at [2], start seq at [3], then a 16-byte session
         // key at offsets 4..19.
-        if (seq.Length < 20 || seq[2] != 0 /* SEQ */)
+        if (seq.Length < 20 || seq[2] != Msg.SEQUENCE_NUMBER)
             throw new IOException($"login: unexpected seq packet (len={seq.Length})");
         byte startSeq = seq[3];
         byte[] sessionKey = new byte[16];
@@ -66,10 +66,10 @@ internal sealed class NdWorldConnection : IDisposable
 
         // 3) response
         byte[] resp = ReadFrame(st);
-        if (resp[2] == 4 /* LOGIN_FAIL */)
+        if (resp[2] == Msg.LOGIN_FAIL)
             throw new IOException(
                 $"LOGIN_FAIL errorCode={(resp.Length > 3 ? resp[3] : -1)} (1=baduser 4=badpw 5=already-online)");
-        if (resp[2] != 3 /* LOGIN_SUCCESS */)
+        if (resp[2] != Msg.LOGIN_SUCCESS)
             throw new IOException($"login: unexpected response msg={resp[2]}");
 
         var ok = LoginSuccess.Parse(resp);
@@ -95,7 +95,7 @@ internal sealed class NdWorldConnection : IDisposable
         _gsStream.ReadTimeout = 20000;
 
         byte[] seq = ReadFrame(_gsStream);
-        if (seq.Length < 4 || seq[2] != 0 /* SEQ */)
+        if (seq.Length < 4 || seq[2] != Msg.SEQUENCE_NUMBER)
             throw new IOException($"GS: unexpected seq packet (len={seq.Length})");
 
         // fresh instance, seeded exactly like the server's
@@ -112,7 +112,7 @@ internal sealed class NdWorldConnection : IDisposable
         for (int i = 0; i < 32; i++)
         {
             er = ReadFrame(_gsStream);
-            if (er.Length >= 3 && er[2] == 154 /* ENTER_RESULT */) break;
+            if (er.Length >= 3 && er[2] == Msg.SV_ENTER_RESULT) break;
             Log($"gs: bo qua goi {(er.Length >= 3 ? er[2] : -1)} truoc ENTER_RESULT (len={er.Length})");
             er = null;
         }
@@ -134,7 +134,7 @@ internal sealed class NdWorldConnection : IDisposable
         for (int i = 0; i < 32; i++)
         {
             r = ReadFrame(_gsStream!);
-            if (r.Length >= 3 && r[2] == 9 /* CHARAC_LIST */) break;
+            if (r.Length >= 3 && r[2] == Msg.CHARAC_LIST) break;
             Log($"gs: bo qua goi {(r.Length >= 3 ? r[2] : -1)} truoc CHARAC_LIST (len={r.Length})");
             r = null;
         }
@@ -151,7 +151,7 @@ internal sealed class NdWorldConnection : IDisposable
         for (int i = 0; i < 16; i++)
         {
             byte[] f = ReadFrame(_gsStream!);
-            if (f.Length >= 3 && f[2] == 16 /* CHARAC_INFO */)
+            if (f.Length >= 3 && f[2] == Msg.CHARAC_INFO)
                 return CharacInfo.Parse(f);
             onOther?.Invoke(f);
         }

@@ -110,7 +110,7 @@ public sealed class MsgInvenInfo : NdPacket
     public uint Money;
     public List<InvenItem> Items = new();
 
-    public override int MsgId => 121; // _MNO_INVEN_INFO
+    public override int MsgId => global::Nd.Packets.MsgId.InvenInfo; // _MNO_INVEN_INFO
 
     /// <summary>
     /// One weapon and two other items give 12 + 90 + 10 + 10 = 122.

@@ -40,7 +40,7 @@ public sealed class MsgActiveFire : NdPacket
     }
 
 
-    public override int MsgId => 69; // _MNO_ACTIVE_FIRE
+    public override int MsgId => global::Nd.Packets.MsgId.MartialFire; // _MNO_ACTIVE_FIRE
 
     public override int WireSize => Size;
 
@@ -56,7 +56,7 @@ public sealed class MsgActiveFire : NdPacket
 
     public static MsgActiveFire Parse(ReadOnlySpan<byte> d)
     {
-        var o = 3;
+        var o = Wire.PrefixSize;
         return new MsgActiveFire
             { MtByte = Wire.U8(d, o), SeqByte = Wire.U8(d, o + 1), TargetId = Wire.U16(d, o + 2), Animation = Wire.S16(d, o + 4) };
     }

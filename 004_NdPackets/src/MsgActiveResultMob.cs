@@ -62,7 +62,7 @@ public sealed class MsgActiveResultMob : NdPacket
     }
 
 
-    public override int MsgId => 70; // _MNO_ACTIVE_RESULT_MOB
+    public override int MsgId => global::Nd.Packets.MsgId.MartialResult; // _MNO_ACTIVE_RESULT_MOB
 
     public override int WireSize => Size;
 
@@ -90,7 +90,7 @@ public sealed class MsgActiveResultMob : NdPacket
 
     public static MsgActiveResultMob Parse(ReadOnlySpan<byte> d)
     {
-        var o = 3;
+        var o = Wire.PrefixSize;
         return new MsgActiveResultMob
         {
             MtByte = Wire.U8(d, o), LeftForce = Wire.S32(d, o + 1), AttackerId = Wire.U16(d, o + 5),

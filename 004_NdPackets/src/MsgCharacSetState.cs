@@ -14,7 +14,7 @@ public sealed class MsgCharacSetState : NdPacket
     public sbyte Flag;   // CHARAC_FLAG index
     public int State; // new value for that word
 
-    public override int MsgId => 18;
+    public override int MsgId => global::Nd.Packets.MsgId.CharacSetState;
 
     public override int WireSize => Size;
 
@@ -29,7 +29,7 @@ public sealed class MsgCharacSetState : NdPacket
 
     public static MsgCharacSetState Parse(ReadOnlySpan<byte> d)
     {
-        var o = 3;
+        var o = Wire.PrefixSize;
         return new MsgCharacSetState { Flag = Wire.S8(d, o), State = Wire.S32(d, o + 1) };
     }
 }

@@ -17,7 +17,7 @@ public sealed class MsgInvenMove : NdPacket
     public byte To;    // InvenSlot
     public byte SendCount;
 
-    public override int MsgId => 114; // _MNO_INVEN_MOVE
+    public override int MsgId => global::Nd.Packets.MsgId.InvenMove; // _MNO_INVEN_MOVE
 
     public override int WireSize => Size;
 
@@ -42,7 +42,7 @@ public sealed class MsgInvenMove : NdPacket
     /// </summary>
     public static MsgInvenMove Parse(ReadOnlySpan<byte> d)
     {
-        var o = 3;
+        var o = Wire.PrefixSize;
         return new MsgInvenMove
         {
             AmorPocket = Wire.S8(d, o), PantsPocket = Wire.S8(d, o + 1), BackPackExtend = Wire.S8(d, o + 2),

@@ -8,7 +8,7 @@ public sealed class MsgInvenReq : NdPacket
 {
     public const int Size = 3; // [0..2] = size prefix only
 
-    public override int MsgId => 146;
+    public override int MsgId => global::Nd.Packets.MsgId.InvenReq;
 
     public override int WireSize => Size;
 

@@ -8,7 +8,7 @@ public sealed class MsgLevelUpReq : NdPacket
     /// <summary>
     /// Shares id 106 with MsgLevelUpResult, so the id alone doesn't tell which one a buffer holds.
     /// </summary>
-    public override int MsgId => 106;
+    public override int MsgId => global::Nd.Packets.MsgId.LevelUp;
 
     public override int WireSize => Size;
 

@@ -19,7 +19,7 @@ public sealed class MsgLevelUpResult : NdPacket
     /// <summary>
     /// Same id as the 3-byte MsgLevelUpReq. Only the size tells them apart.
     /// </summary>
-    public override int MsgId => 106;
+    public override int MsgId => global::Nd.Packets.MsgId.LevelUp;
 
     public override int WireSize => Size;
 
@@ -35,7 +35,7 @@ public sealed class MsgLevelUpResult : NdPacket
 
     public static MsgLevelUpResult Parse(ReadOnlySpan<byte> d)
     {
-        var o = 3;
+        var o = Wire.PrefixSize;
         return new MsgLevelUpResult
         {
             InnerLevel = Wire.S16(d, o), LeftPoint = Wire.S16(d, o + 2),

@@ -16,7 +16,7 @@ public sealed class MsgMasteryPointResult : NdPacket
     /// <summary>
     /// Shares id 108 with the 6-byte MsgMasteryPointUse.
     /// </summary>
-    public override int MsgId => 108;
+    public override int MsgId => global::Nd.Packets.MsgId.MasteryPointUse;
 
     public override int WireSize => Size;
 
@@ -32,7 +32,7 @@ public sealed class MsgMasteryPointResult : NdPacket
 
     public static MsgMasteryPointResult Parse(ReadOnlySpan<byte> d)
     {
-        var o = 3;
+        var o = Wire.PrefixSize;
         return new MsgMasteryPointResult
         {
             PageFail = Wire.U8(d, o), MasteryId = Wire.S16(d, o + 1),

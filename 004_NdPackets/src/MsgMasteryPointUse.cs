@@ -8,7 +8,7 @@ public sealed class MsgMasteryPointUse : NdPacket
     public byte Page;
     public short MasteryId;
 
-    public override int MsgId => 108;
+    public override int MsgId => global::Nd.Packets.MsgId.MasteryPointUse;
 
     public override int WireSize => Size;
 
@@ -23,7 +23,7 @@ public sealed class MsgMasteryPointUse : NdPacket
 
     public static MsgMasteryPointUse Parse(ReadOnlySpan<byte> d)
     {
-        var o = 3;
+        var o = Wire.PrefixSize;
         return new MsgMasteryPointUse { Page = Wire.U8(d, o), MasteryId = Wire.S16(d, o + 1) };
     }
 }

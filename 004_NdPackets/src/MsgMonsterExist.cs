@@ -38,7 +38,7 @@ public sealed class MsgMonsterExist : NdPacket
     /// <summary>Packed condition bits.</summary>
     public uint ConditionBit;
 
-    public override int MsgId => 40;
+    public override int MsgId => global::Nd.Packets.MsgId.MonsterExist;
     public override int WireSize => Size;
 
     public override int Write(Span<byte> d)

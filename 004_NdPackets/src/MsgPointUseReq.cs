@@ -13,7 +13,7 @@ public sealed class MsgPointUseReq : NdPacket
     /// <summary>
     /// Shares id 107 with the 12-byte MsgPointUseResult. This request is 4 bytes.
     /// </summary>
-    public override int MsgId => 107;
+    public override int MsgId => global::Nd.Packets.MsgId.PointUse;
 
     public override int WireSize => Size;
 

@@ -17,7 +17,7 @@ public sealed class MsgPointUseResult : NdPacket
     public short Power2;
     public short LeftPoint;  // the pool remaining
 
-    public override int MsgId => 107;
+    public override int MsgId => global::Nd.Packets.MsgId.PointUse;
 
     public override int WireSize => Size;
 
@@ -35,7 +35,7 @@ public sealed class MsgPointUseResult : NdPacket
 
     public static MsgPointUseResult Parse(ReadOnlySpan<byte> d)
     {
-        var o = 3;
+        var o = Wire.PrefixSize;
         return new MsgPointUseResult
         {
             Where = Wire.S8(d, o), Point = Wire.S16(d, o + 1), Power = Wire.S16(d, o + 3),

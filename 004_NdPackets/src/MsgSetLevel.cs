@@ -9,7 +9,7 @@ public sealed class MsgSetLevel : NdPacket
 
     public uint Jin;
 
-    public override int MsgId => 104;
+    public override int MsgId => global::Nd.Packets.MsgId.SetLevel;
 
     public override int WireSize => Size;
 

@@ -16,7 +16,7 @@ public sealed class MsgSetPower : NdPacket
     public int ForcePower;         // FORCEPOWER_SET
     public int ConcentrationPower; // CONCENTRATIONPOWER_SET
 
-    public override int MsgId => 105;
+    public override int MsgId => global::Nd.Packets.MsgId.SetPower;
 
     public override int WireSize => Size;
 
@@ -36,7 +36,7 @@ public sealed class MsgSetPower : NdPacket
     {
         // Parse keeps o at 3 and adds 1, 5 and 9, which lands on the same offsets 4, 8 and 12 that
         // Write uses.
-        var o = 3;
+        var o = Wire.PrefixSize;
         return new MsgSetPower
         {
             Max = Wire.U8(d, o), LifePower = Wire.S32(d, o + 1),

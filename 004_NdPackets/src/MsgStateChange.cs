@@ -18,7 +18,7 @@ public sealed class MsgStateChange : NdPacket
     /// <summary>0 = NORMAL (stand up), 4 = SIT_DOWN (regen). See PACKET_STATECHANGE enum.</summary>
     public byte Mode;
 
-    public override int MsgId => 19;
+    public override int MsgId => global::Nd.Packets.MsgId.StateChange;
     public override int WireSize => Size;
 
     public override int Write(Span<byte> d)
@@ -53,7 +53,7 @@ public sealed class MsgMartialReady : NdPacket
     public sbyte Step;
     public byte MtByte = 7;
 
-    public override int MsgId => 68;
+    public override int MsgId => global::Nd.Packets.MsgId.MartialReady;
     public override int WireSize => Size;
 
     public override int Write(Span<byte> d)
@@ -81,7 +81,7 @@ public sealed class MsgCastingFire : NdPacket
 
     public byte MtByte = 5;
 
-    public override int MsgId => 69;
+    public override int MsgId => global::Nd.Packets.MsgId.MartialFire;
     public override int WireSize => Size;
 
     public override int Write(Span<byte> d)
@@ -103,7 +103,7 @@ public sealed class MsgFinishFire : NdPacket
     public float Z;
     public byte MtByte = 7;
 
-    public override int MsgId => 69;
+    public override int MsgId => global::Nd.Packets.MsgId.MartialFire;
     public override int WireSize => Size;
 
     public override int Write(Span<byte> d)
@@ -168,7 +168,7 @@ public sealed class MsgStateChangeResult : NdPacket
     public byte Result;
 
     /// <summary>CMD 19 — same command number as MsgStateChange but flows server→client.</summary>
-    public override int MsgId => 19;
+    public override int MsgId => global::Nd.Packets.MsgId.StateChange;
     public override int WireSize => Size;
 
     public override int Write(Span<byte> d)

@@ -17,7 +17,7 @@ public sealed class MsgZoneChatNormal : NdPacket
 
     public string Say = "";
 
-    public override int MsgId => 28;
+    public override int MsgId => global::Nd.Packets.MsgId.ZoneChatNormal;
 
     /// <summary>
     /// Counts the encoded text, not the string length. "hi" gives 21 + 2 + 1 = 24.

@@ -38,7 +38,7 @@ public sealed class MsgZoneMove : NdPacket
     }
 
 
-    public override int MsgId => 24; // _MNO_ZONE_MOVE
+    public override int MsgId => global::Nd.Packets.MsgId.ZoneMove; // _MNO_ZONE_MOVE
 
     public override int WireSize => Size;
 
@@ -58,7 +58,7 @@ public sealed class MsgZoneMove : NdPacket
 
     public static MsgZoneMove Parse(ReadOnlySpan<byte> d)
     {
-        var o = 3;
+        var o = Wire.PrefixSize;
         return new MsgZoneMove
         {
             UniqueId = Wire.U16(d, o), X = Wire.F32(d, o + 2), Z = Wire.F32(d, o + 6), GotoX = Wire.F32(d, o + 10),

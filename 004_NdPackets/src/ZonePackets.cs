@@ -14,7 +14,7 @@ public sealed class MsgZonePositioning : NdPacket
     public short StandingObb;
     public int TimeCode;
 
-    public override int MsgId => 25;
+    public override int MsgId => global::Nd.Packets.MsgId.ZonePositioning;
     public override int WireSize => Size;
 
     public override int Write(Span<byte> d)
@@ -56,7 +56,7 @@ public sealed class MsgZoneRestart : NdPacket
     public short VitalPower;
     public sbyte SeverNum;
 
-    public override int MsgId => 17;
+    public override int MsgId => global::Nd.Packets.MsgId.ZoneRestart;
     public override int WireSize => Size;
 
     public override int Write(Span<byte> d)
@@ -99,7 +99,7 @@ public sealed class MsgCharacCtrl : NdPacket
     public ushort Uid;
     public ushort Time;
 
-    public override int MsgId => 32;
+    public override int MsgId => global::Nd.Packets.MsgId.CharacCtrl;
     public override int WireSize => Size;
 
     public override int Write(Span<byte> d)
@@ -128,7 +128,7 @@ public sealed class MsgCharacSelectMode : NdPacket
     public sbyte Mode;
     public sbyte SelectPosition;
 
-    public override int MsgId => 33;
+    public override int MsgId => global::Nd.Packets.MsgId.CharacSelectMode;
     public override int WireSize => Size;
 
     public override int Write(Span<byte> d)

@@ -16,7 +16,7 @@ public sealed class MsgTargetedSkillFire : NdPacket
 {
     public const int Size = 8;
 
-    public override int MsgId => 69;
+    public override int MsgId => global::Nd.Packets.MsgId.MartialFire;
     public override int WireSize => Size;
 
     public ushort TargetId;
@@ -47,7 +47,7 @@ public sealed class MsgTargetedSkillFire : NdPacket
 public sealed class MsgSmashingFire : NdPacket
 {
     public const int Size = 8;
-    public override int MsgId => 69;
+    public override int MsgId => global::Nd.Packets.MsgId.MartialFire;
     public override int WireSize => Size;
     public ushort TargetId;
     public byte LearnSkillIndex;

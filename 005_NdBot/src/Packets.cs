@@ -33,7 +33,7 @@ public sealed class MsgActiveFirePk : NdPacket
     public short Animation = 34;
     public int MartialType = 2, TargetType = 1, Sequence;
     public ushort TargetId;
-    public override int MsgId => 69; // CS_ACTIVE_FIRE_PK
+    public override int MsgId => global::Nd.Packets.MsgId.MartialFire; // CS_ACTIVE_FIRE_PK
     public override int WireSize => Size;
     public override int Write(Span<byte> d)
     {

@@ -67,10 +67,10 @@ public sealed class WeaponTable
         {
             0 => third switch
                  {
-                     4 => AnimAttackKk,
-                     7 => AnimAttackKk,
-                     6 => AnimAttackAxe,
-                     0 => AnimAttackSword,
+                     ThirdFist => AnimAttackKk,
+                     ThirdRing => AnimAttackKk,
+                     ThirdAxe => AnimAttackAxe,
+                     ThirdSword => AnimAttackSword,
                      _ => AnimAttackShort,
                  },
             1 => AnimAttackLong,
@@ -108,9 +108,9 @@ public sealed class WeaponTable
         if (!TryGet(useWeaponId, out sbyte second, out sbyte third))
             return "short";
         // Sub type 7 is checked before the class, so it gives "none" for any cSecondType.
-        if (third == 7) return "none";
+        if (third == ThirdRing) return "none";
         // Only class 0 with sub 0 is "sword"; other class-0 subs fall to "short".
-        if (second == 0 && third == 0) return "sword";
+        if (second == 0 && third == ThirdSword) return "sword";
         return second switch
         {
             0 => "short",
