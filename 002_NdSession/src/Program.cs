@@ -5,7 +5,7 @@ using Nd.Net;
 namespace Nd.Session;
 
 /// <summary>
-/// M5 harness: connect, enter the world, read the world, MOVE, and report
+/// Session harness: connect, enter the world, read the world, MOVE, and report
 /// what the server says about the entities.
 /// </summary>
 internal static class Program

@@ -4,7 +4,7 @@ using System.Text;
 namespace Nd.Packets;
 
 /// <summary>
-/// Round-trip + size checks for the M2 packets.
+/// Round-trip + size checks for the packets.
 /// Each test builds a packet like the one C++ fills in CIOCP::CharacterWorld() and checks:
 ///   1. ToBytes() length == the C++ struct size (= header's sLength),
 ///   2. the header is the C++ CSNDPacket header (sLength|crypto<<12|compressed<<14, LE u16),
