@@ -31,11 +31,7 @@ namespace NineDragons.Data
             return (uint)(b0 | (b1 << 8) | (b2 << 16) | (b3 << 24));
         }
         public int I32() { return (int)U32(); }
-        public float F32()
-        {
-            uint u = U32();
-            return BitConverter.Int32BitsToSingle((int)u);
-        }
+        public float F32() { return BitConverter.Int32BitsToSingle(I32()); }
         public void Skip(int n) { Pos += n; }
 
         /// <summary>

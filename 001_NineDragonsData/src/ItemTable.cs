@@ -72,15 +72,15 @@ namespace NineDragons.Data
             while (c.CanRead(9))
             {
                 int itemFlag = c.I8();
-                uint itemAmount = c.U32();
+                uint recordSize = c.U32();
                 int rows = c.U16();
                 c.U16();
 
                 // Flag 2 ignores its size field and always uses 108 bytes.
-                uint itemSize = itemFlag == 2 ? 108u : itemAmount;
+                uint itemSize = itemFlag == 2 ? 108u : recordSize;
                 // A size that is zero or larger than the buffer cannot be copied. An empty section
                 // is passed over, but a section with rows ends the load.
-                if ((itemSize == 0 || itemSize > (uint)rec.Length))
+                if (itemSize == 0 || itemSize > (uint)rec.Length)
                 {
                     if (rows != 0) break;
                     continue;

@@ -183,7 +183,7 @@ internal sealed class NdWorldConnection : IDisposable
         int body = p.WireSize;
         // Example: WireSize 20 needs a 22-byte buffer, 2 for store_count plus 20 for the body.
         var buf = new byte[body + 2];            // store_count + body
-        p.Write(buf.AsSpan());
+        p.Write(buf);
         int w = _gsCrypto!.Encapsulate(buf, body, hasBodyTail: false);
         _gsStream!.Write(buf, 0, w);
     }

@@ -62,8 +62,7 @@ public sealed class OllamaClient
             // This token cancels after _timeoutMs, normally well before the shared 20-second
             // HttpClient timeout. Cancellation throws inside the try, so a slow model yields null.
             using var cts = new CancellationTokenSource(_timeoutMs);
-            var task = Http.PostAsync(_url + "/api/chat", req, cts.Token);
-            var resp = task.GetAwaiter().GetResult();
+            var resp = Http.PostAsync(_url + "/api/chat", req, cts.Token).GetAwaiter().GetResult();
             if (!resp.IsSuccessStatusCode) return null;
             var txt = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             using var doc = JsonDocument.Parse(txt);

@@ -13,10 +13,9 @@ namespace NdBot;
 
 /// <summary>
 /// NDBot_Windows entry point. Headless autonomous hunter against
-/// nd-world / NdCsGameSvr. Configured through BotConfig (environment
-/// variables such as NDBOT_HOST, NDBOT_LOGIN_PORT, NDBOT_GS_PORT,
-/// NDBOT_ACCOUNT, NDBOT_PASSWORD, NDBOT_CHARACTER, NDBOT_MONREF,
-/// NDBOT_ITEMTABLE, NDBOT_LUMP and NDBOT_HOLD = seconds to hunt, 0 = forever).
+/// nd-world / NdCsGameSvr. Configured through BotConfig (built-ins,
+/// ndbot.ini, positional host/account/password/character/lump/monref,
+/// then --key=value flags such as --holdsec = seconds to hunt, 0 = forever).
 /// </summary>
 internal static class Program
 {
@@ -295,10 +294,10 @@ internal static class Program
             {
                 s.Pump(90);
                 brain.Tick();
-                long _cNow = Environment.TickCount64;
-                if (_cNow >= nextCmd)
+                long now = Environment.TickCount64;
+                if (now >= nextCmd)
                 {
-                    nextCmd = _cNow + 1000;
+                    nextCmd = now + 1000;
                     try
                     {
                         if (File.Exists(cmdPath))
@@ -326,13 +325,13 @@ internal static class Program
                     }
                     catch { }
                 }
-                if (_cNow >= nextRep)
+                if (now >= nextRep)
                 {
-                    nextRep = _cNow + 5000;
-                    Console.WriteLine($"    [{(_cNow - huntStart) / 1000}s] {brain.Stats()}  mobsAlive={CountAlive(s)}");
+                    nextRep = now + 5000;
+                    Console.WriteLine($"    [{(now - huntStart) / 1000}s] {brain.Stats()}  mobsAlive={CountAlive(s)}");
                 }
                 // This per-session limit counts from huntStart, not runStart.
-                if (cfg.HoldSec > 0 && _cNow - huntStart >= cfg.HoldSec * 1000L)
+                if (cfg.HoldSec > 0 && now - huntStart >= cfg.HoldSec * 1000L)
                 {
                     Console.WriteLine("[hold] time up");
                     break;

@@ -1,9 +1,7 @@
 using System.ComponentModel;
-using System.Data;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
-using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Data.SqlClient;
 
@@ -379,10 +377,10 @@ public class MainForm : Form
             if (byAcc.TryGetValue(acc, out var prev))
             {
                 // Ticked row wins within the same account.
-                var keep = r.Run && !prev.Run ? prev : r;   // the row that is skipped
-                if (keep == prev) byAcc[acc] = r;
-                keep.Status = "TRUNG ACC";
-                skipped.Add(keep.Name + ": trung tai khoan '" + acc + "'");
+                var skip = r.Run && !prev.Run ? prev : r;
+                if (skip == prev) byAcc[acc] = r;
+                skip.Status = "TRUNG ACC";
+                skipped.Add(skip.Name + ": trung tai khoan '" + acc + "'");
             }
             else
             {
@@ -642,10 +640,10 @@ public class MainForm : Form
             // Loading replaces the grid but leaves processes running. Their rows show "DANG CHAY"
             // again on the next poll if the names match.
             _rows.Clear();
-            foreach (var L in File.ReadAllLines(ROSTER_TSV))
+            foreach (var line in File.ReadAllLines(ROSTER_TSV))
             {
-                if (L.Length == 0 || L[0] == '#') continue;
-                var f = L.Split('\t');
+                if (line.Length == 0 || line[0] == '#') continue;
+                var f = line.Split('\t');
                 // Lines with fewer than 12 fields are skipped. Policy, target mode and tick are
                 // optional trailing fields.
                 if (f.Length < 12) continue;

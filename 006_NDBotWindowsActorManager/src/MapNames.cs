@@ -6,11 +6,11 @@ namespace NDBotWindows.ActorManager;
 /// </summary>
 public static class MapNames
 {
-    private static readonly string Path_ = Path.Combine(AppContext.BaseDirectory, "mapnames.txt");
+    private static readonly string FilePath = Path.Combine(AppContext.BaseDirectory, "mapnames.txt");
     private static readonly Dictionary<int, string> Names = Load();
 
     /// <summary>Where the names came from, for the status line.</summary>
-    public static string Source => Names.Count > 0 ? $"{Path_} ({Names.Count} map)" : "khong co mapnames.txt";
+    public static string Source => Names.Count > 0 ? $"{FilePath} ({Names.Count} map)" : "khong co mapnames.txt";
 
     /// <summary>"id name", or the bare id for a map the file does not name.</summary>
     public static string Text(int id) => Names.TryGetValue(id, out var n) ? $"{id} {n}" : id.ToString();
@@ -20,8 +20,8 @@ public static class MapNames
     private static Dictionary<int, string> Load()
     {
         var d = new Dictionary<int, string>();
-        if (!File.Exists(Path_)) return d;
-        foreach (var line in File.ReadAllLines(Path_))
+        if (!File.Exists(FilePath)) return d;
+        foreach (var line in File.ReadAllLines(FilePath))
         {
             var t = line.Trim();
             int sp = t.IndexOfAny(new[] { ' ', '\t' });
