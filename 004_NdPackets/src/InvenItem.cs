@@ -128,7 +128,7 @@ public sealed class MsgInvenInfo : NdPacket
     public override int Write(Span<byte> d)
     {
         new NdHeader(WireSize, 0, 0).Write(d); // size prefix
-        Wire.U8(d, 2, (byte)MsgId);
+        Wire.U8(d, 2, MsgId);
         Wire.U8(d, 3, InvenMode);
         Wire.U8(d, 4, AmorPocket);
         Wire.U8(d, 5, PantsPocket);

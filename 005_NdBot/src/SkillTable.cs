@@ -29,7 +29,7 @@ public sealed class SkillDef
 }
 
 /// <summary>
-/// The martial-art skill table, decoded from the client's sample_SkL.bin.
+/// The martial-art skill table, decoded from the client's skill_table.bsk.
 /// A skill is USABLE only when iUsefulType = DAMAGE_PLAY(2) AND its weapon
 /// class matches the weapon equipped (iWeaponCType; -1 = any).
 /// </summary>

@@ -6,7 +6,7 @@ namespace NdBot;
 
 /// <summary>
 /// What a weapon means, read from the game's own item table
-/// (sample_kr.bin): id → (cSecondType class, cThirdType sub) per row of
+/// (item_table.bit): id → (cSecondType class, cThirdType sub) per row of
 /// the first section.
 /// <code>
 ///   0x68  i8 classId, i32 rowSize, i16 rowCount, then the rows
