@@ -6,6 +6,6 @@ cd "$(dirname "$0")"
 dotnet build NdTools.slnx
 dotnet test NdTools.slnx --no-build
 out=tests/ActorManager/bin/Debug/net48
-dotnet build 005_NdBot -o "$out"
+dotnet build NdBot -o "$out"
 cp "$out/ndbot2" "$out/ndbot2.exe"
 xvfb-run -a mono "$out/ActorManagerTests.exe" stubs/GameServer/bin/Debug/net10.0/GameServer.dll stubs/GameServer/world.txt

@@ -1,5 +1,5 @@
 // STAND-IN for the game's login server and game server, which cannot be had here. It is not that
-// server: it speaks the protocol of 003/004 on loopback, login on 48300 and one game-server port per
+// server: it speaks the protocol of Nd.Net/Nd.Packets on loopback, login on 48300 and one game-server port per
 // zone of its world file (25000 + zone), and computes every answer from that world file and from
 // what the client sends.
 using System.Net;

@@ -3,9 +3,9 @@
 # with data/lump.dat, and puts the Explorer stand-in on PATH. Needs an X display.
 set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
-out=$top/006_NDBotWindowsActorManager/bin/Debug/net48
-dotnet build "$top/006_NDBotWindowsActorManager"
-dotnet build "$top/005_NdBot" -o "$out"
+out=$top/NDBotWindows.ActorManager/bin/Debug/net48
+dotnet build "$top/NDBotWindows.ActorManager"
+dotnet build "$top/NdBot" -o "$out"
 cp "$out/ndbot2" "$out/ndbot2.exe"
 mkdir -p "$out/data" && cp "$top/data/lump.dat" "$out/data/"
 cd "$out"
