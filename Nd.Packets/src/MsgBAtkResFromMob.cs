@@ -41,7 +41,7 @@ public sealed class MsgBAtkResFromMob : NdPacket
     public static MsgBAtkResFromMob Parse(ReadOnlySpan<byte> d)
     {
         // These offsets mirror Write field for field, and both must change together.
-        int p = 3;
+        int p = Wire.PrefixSize;
         return new MsgBAtkResFromMob
         {
             AttackerId = Wire.U16(d, p + 0),

@@ -13,7 +13,7 @@ public sealed class MsgLevelUpResult : NdPacket
 
     public short InnerLevel;
     public short LeftPoint;            // level-limited pool
-    public short LeftMateryPoint;      // mastery pool
+    public short LeftMasteryPoint;      // mastery pool
     public byte LevelupInfo;
 
     /// <summary>
@@ -28,7 +28,7 @@ public sealed class MsgLevelUpResult : NdPacket
         var o = WritePrefix(d);
         Wire.S16(d, o, InnerLevel);
         Wire.S16(d, o + 2, LeftPoint);
-        Wire.S16(d, o + 4, LeftMateryPoint);
+        Wire.S16(d, o + 4, LeftMasteryPoint);
         Wire.U8(d, o + 6, LevelupInfo);
         return Size;
     }
@@ -39,7 +39,7 @@ public sealed class MsgLevelUpResult : NdPacket
         return new MsgLevelUpResult
         {
             InnerLevel = Wire.S16(d, o), LeftPoint = Wire.S16(d, o + 2),
-            LeftMateryPoint = Wire.S16(d, o + 4), LevelupInfo = Wire.U8(d, o + 6)
+            LeftMasteryPoint = Wire.S16(d, o + 4), LevelupInfo = Wire.U8(d, o + 6)
         };
     }
 }

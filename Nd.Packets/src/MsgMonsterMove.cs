@@ -60,7 +60,7 @@ public sealed class MsgMonsterMove : NdPacket
     {
         // Payload starts after the 3-byte prefix, so d must be the whole packet, not just the
         // payload.
-        int p = 3;
+        int p = Wire.PrefixSize;
         return new MsgMonsterMove
         {
             MobType = Wire.U16(d, p + 0),

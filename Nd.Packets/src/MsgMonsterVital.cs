@@ -29,7 +29,7 @@ public sealed class MsgMonsterVital : NdPacket
 
     public static MsgMonsterVital Parse(ReadOnlySpan<byte> d)
     {
-        int p = 3;
+        int p = Wire.PrefixSize;
         return new MsgMonsterVital
         {
             MobId = Wire.U16(d, p + 0),

@@ -78,7 +78,7 @@ public static class SelfTest
 
         Check("LEVEL_UP_RESULT", 10, 106, new MsgLevelUpResult
         {
-            InnerLevel = 12, LeftPoint = 3, LeftMateryPoint = 4, LevelupInfo = 1,
+            InnerLevel = 12, LeftPoint = 3, LeftMasteryPoint = 4, LevelupInfo = 1,
         }, b => MsgLevelUpResult.Parse(b));
 
         Check("POINT_USE_REQ", 4, 107, new MsgPointUseReq
@@ -111,7 +111,7 @@ public static class SelfTest
 
         Check("ZONE_RESTART", 18, 17, new MsgZoneRestart
         {
-            RestartPosX = 100.5f, RestartPosZ = 200.25f, Jin = 0, VitalPower = 500, SeverNum = -1,
+            RestartPosX = 100.5f, RestartPosZ = 200.25f, Jin = 0, VitalPower = 500, ServerNum = -1,
         }, b => MsgZoneRestart.Parse(b));
 
         // 0xFFFF fills the u16 Time field, so any sign or width slip changes the re-written bytes.

@@ -54,7 +54,7 @@ public sealed class MsgZoneRestart : NdPacket
     public float RestartPosZ;
     public uint Jin;
     public short VitalPower;
-    public sbyte SeverNum;
+    public sbyte ServerNum;
 
     public override int MsgId => global::Nd.Packets.MsgId.ZoneRestart;
     public override int WireSize => Size;
@@ -67,7 +67,7 @@ public sealed class MsgZoneRestart : NdPacket
         Wire.U32(d, o + 8, Jin);          // @11
         Wire.S16(d, o + 12, VitalPower);  // @15
         // The last byte lands at offset 17, so d must be at least 18 bytes long.
-        Wire.S8(d, o + 14, SeverNum);     // @17
+        Wire.S8(d, o + 14, ServerNum);     // @17
         return Size;
     }
 
@@ -80,7 +80,7 @@ public sealed class MsgZoneRestart : NdPacket
         return new MsgZoneRestart
         {
             RestartPosX = Wire.F32(d, o + 0), RestartPosZ = Wire.F32(d, o + 4), Jin = Wire.U32(d, o + 8),
-            VitalPower = Wire.S16(d, o + 12), SeverNum = Wire.S8(d, o + 14),
+            VitalPower = Wire.S16(d, o + 12), ServerNum = Wire.S8(d, o + 14),
         };
     }
 }
