@@ -240,7 +240,7 @@ public sealed class MsgCharacInfo : NdPacket
     public int MaxLifePower, MaxForcePower, MaxConcentrationPower;
     public short LeftPoint, LeftMasteryPoint;
     public uint LeftJin;
-    public int LeftGong, Retribution, Honor, Showdowm;
+    public int LeftGong, Retribution, Honor, Showdown;
     public float InitPosX, InitPosZ;
     public int TimeCode;
     public short StandingObb;
@@ -269,7 +269,7 @@ public sealed class MsgCharacInfo : NdPacket
         Wire.S32(d, o + 13, MaxLifePower); Wire.S32(d, o + 17, MaxForcePower); Wire.S32(d, o + 21, MaxConcentrationPower);
         Wire.S16(d, o + 25, LeftPoint); Wire.S16(d, o + 27, LeftMasteryPoint);
         Wire.U32(d, o + 29, LeftJin);
-        Wire.S32(d, o + 33, LeftGong); Wire.S32(d, o + 37, Retribution); Wire.S32(d, o + 41, Honor); Wire.S32(d, o + 45, Showdowm);
+        Wire.S32(d, o + 33, LeftGong); Wire.S32(d, o + 37, Retribution); Wire.S32(d, o + 41, Honor); Wire.S32(d, o + 45, Showdown);
         Wire.F32(d, o + 49, InitPosX); Wire.F32(d, o + 53, InitPosZ);
         Wire.S32(d, o + 57, TimeCode);
         Wire.S16(d, o + 61, StandingObb);
@@ -299,7 +299,7 @@ public sealed class MsgCharacInfo : NdPacket
             MaxLifePower = Wire.S32(d, o + 13), MaxForcePower = Wire.S32(d, o + 17), MaxConcentrationPower = Wire.S32(d, o + 21),
             LeftPoint = Wire.S16(d, o + 25), LeftMasteryPoint = Wire.S16(d, o + 27),
             LeftJin = Wire.U32(d, o + 29),
-            LeftGong = Wire.S32(d, o + 33), Retribution = Wire.S32(d, o + 37), Honor = Wire.S32(d, o + 41), Showdowm = Wire.S32(d, o + 45),
+            LeftGong = Wire.S32(d, o + 33), Retribution = Wire.S32(d, o + 37), Honor = Wire.S32(d, o + 41), Showdown = Wire.S32(d, o + 45),
             InitPosX = Wire.F32(d, o + 49), InitPosZ = Wire.F32(d, o + 53),
             TimeCode = Wire.S32(d, o + 57),
             StandingObb = Wire.S16(d, o + 61),

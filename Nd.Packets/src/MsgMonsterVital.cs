@@ -23,8 +23,7 @@ public sealed class MsgMonsterVital : NdPacket
         int p = WritePrefix(d);
         Wire.U16(d, p + 0, MobId);
         Wire.S8(d, p + 2, MobVitalRate);
-        // Same value as Size, so change both together.
-        return 6;
+        return Size;
     }
 
     public static MsgMonsterVital Parse(ReadOnlySpan<byte> d)

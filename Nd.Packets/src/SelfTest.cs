@@ -288,7 +288,7 @@ public static class SelfTest
         Zone = 1, CurLifePower = 1500, CurForcePower = 800, CurConcentrationPower = 400,
         MaxLifePower = 2000, MaxForcePower = 1000, MaxConcentrationPower = 500,
         LeftPoint = 6, LeftMasteryPoint = 3, LeftJin = 250000, LeftGong = 1000,
-        Retribution = -3, Honor = 123456, Showdowm = 7, InitPosX = 333.5f, InitPosZ = 444.25f,
+        Retribution = -3, Honor = 123456, Showdown = 7, InitPosX = 333.5f, InitPosZ = 444.25f,
         TimeCode = 555, StandingObb = 9, WoundRate = 10, InsideWoundRate = 20, FatigueRate = 30,
         FuryParameter = 40, RespawnServerNo = -1, WinScore = 5, LostScore = 2, TieScore = 1,
         SeriesCount = 8, MaxSeriesWinCount = 4, MaxSeriesLoseCount = 3, AbuseCount = 0,
